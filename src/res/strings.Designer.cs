@@ -120,7 +120,7 @@ namespace MFRConfig.res {
 		}
 
 		/// <summary>
-		///   Looks up a localized string similar to PWMeingang wird zu klein.
+		///   Looks up a localized string similar to PWMeingang wird zu groß.
 		/// </summary>
 		public static string mfr_pwm_over {
 			get {
