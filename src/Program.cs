@@ -22,6 +22,7 @@ namespace MFRConfig
             // the application never has zero open windows and keeps running.
             wnd.Show();
             oldwnd.Close();
+            Application.Current.MainWindow = wnd;
         }
 
 		[STAThread]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using MFRConfig;
@@ -169,6 +170,22 @@ namespace MFRConfig.Tests
             byte[] longer = Enumerable.Range(1, 60).Select(i => (byte)i).ToArray();
             Assert.Equal(longer.Take(55), MFR_common.MFR_common.normalize(longer));
             Assert.Equal(new byte[] { 9, 8 }.Concat(new byte[53]), MFR_common.MFR_common.normalize(new byte[] { 9, 8 }));
+        }
+
+        [Fact]
+        public void StringsFollowTheChosenCulture()
+        {
+            try
+            {
+                res.strings.Culture = new CultureInfo("en");
+                Assert.Equal("Read MFR device", res.strings.mfr_read);
+                res.strings.Culture = CultureInfo.InvariantCulture;
+                Assert.Equal("MFR-Gerät auslesen", res.strings.mfr_read);
+            }
+            finally
+            {
+                res.strings.Culture = null;
+            }
         }
     }
 }
