@@ -572,7 +572,7 @@ namespace MFRConfig
                     }
                     else
                     {
-                        msg = String.Format("Error: {0}\n{1}\n{2}", proc.ExitCode, res.strings.MFRprog_error_Internal, OutputText.Substring(Math.Max(0, OutputText.Length - 300), Math.Min(300, OutputText.Length)).Replace('\0', '?'));
+                        msg = String.Format("Error: {0}\n{1}\n{2}", proc.ExitCode, String.Format(res.strings.MFRprog_error_Internal, proc.ExitCode), OutputText.Substring(Math.Max(0, OutputText.Length - 300), Math.Min(300, OutputText.Length)).Replace('\0', '?'));
                     }
                     Console.WriteLine(OutputText);
                     // A message longer than 450 characters is shortened to its first 100 and last
