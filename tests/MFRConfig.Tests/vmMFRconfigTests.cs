@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using MFRConfig;
 using Xunit;
 
 namespace MFRConfig.Tests
@@ -45,7 +44,7 @@ namespace MFRConfig.Tests
 
         private static void AssertSameSettings(vmMFRconfig expected, vmMFRconfig actual)
         {
-            foreach (var p in typeof(vmMFRconfig).GetProperties().Where(p => p.CanWrite && p.GetSetMethod() != null && p.Name != "OutputText"))
+            foreach (var p in typeof(vmMFRconfig).GetProperties().Where(p => p.GetSetMethod() != null && p.Name != "OutputText"))
             {
                 object e = p.GetValue(expected), a = p.GetValue(actual);
                 Assert.True(e is double ? Math.Abs((double)e - (double)a) < 1e-9 : Equals(e, a), p.Name + ": " + e + " != " + a);
