@@ -499,9 +499,13 @@ namespace MFRConfig
 
         private        string          _outputText;
         public string OutputText { get { return _outputText; } set { Change(ref _outputText, value); } }
+        private readonly object _outputLock = new object();
         private void OutputText_Append(object sender, DataReceivedEventArgs e)
         {
-            OutputText = OutputText + e.Data + "\n";
+            lock (_outputLock)
+            {
+                OutputText = OutputText + e.Data + "\n";
+            }
         }
 
         /// <summary>
@@ -527,17 +531,21 @@ namespace MFRConfig
                     info.RedirectStandardError = true;
                     info.RedirectStandardOutput = true;
                     OutputText = "[MFRProg] Starting";
-                    var proc = Process.Start(info);
+                    using var proc = Process.Start(info);
                     proc.ErrorDataReceived += OutputText_Append;
                     proc.BeginErrorReadLine();
                     proc.OutputDataReceived += OutputText_Append;
                     proc.BeginOutputReadLine();
                     // If the helper is still running after 60 seconds, it is killed. ExitCode is
-                    // then read from the killed process.
+                    // then read from the killed process once it has exited.
                     if (!proc.WaitForExit(60000)) // 60 sec timeout
                     {
-                        OutputText = OutputText + "\n\n" + "[MFRProg] Killing Process !" + "\n\n";
+                        lock (_outputLock)
+                        {
+                            OutputText = OutputText + "\n\n" + "[MFRProg] Killing Process !" + "\n\n";
+                        }
                         proc.Kill();
+                        proc.WaitForExit();
                     }
                     // The output handlers are detached after exit so that lines arriving late do
                     // not append to OutputText from another run.
