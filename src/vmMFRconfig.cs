@@ -616,6 +616,8 @@ namespace MFRConfig
             string file_data = Path.GetTempFileName();
             if (!await runCMD(new string[] { "-a\"RD_INFO=" + file_info.Replace('\\', '/') + "\"", "-a\"RD_EXPORT="+ file_out.Replace('\\', '/') + "\""}))
             {
+                File.Delete(file_info);
+                File.Delete(file_data);
                 return;
             }
             var info = File.ReadAllBytes(file_info);
