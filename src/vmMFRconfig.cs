@@ -322,13 +322,16 @@ namespace MFRConfig
 
       /// <summary>
       /// This parses the settings blob in exactly the field order that ToBlob writes. Any change to
-      /// one must be mirrored in the other, and in saved files and shared links. If the data runs
-      /// short, the exception is swallowed, the fields read so far keep their new values and the
-      /// rest keep their old ones.
+      /// one must be mirrored in the other, and in saved files and shared links. Data shorter
+      /// than the 55-byte record is ignored, and the settings stay as they were.
       /// </summary>
       void FromBlob(byte[] data)
         {
             try {
+                if (data.Length < 55)
+                {
+                    return;
+                }
                 BinaryReader binWriter = new BinaryReader(new MemoryStream(data));
     
                 Device_id = binWriter.ReadUInt16();

@@ -141,12 +141,11 @@ namespace MFRConfig.Tests
         }
 
         [Fact]
-        public void ShortRecordKeepsTheFieldsItDoesNotReach()
+        public void ShortRecordLeavesTheSettingsAsTheyWere()
         {
             var vm = new vmMFRconfig();
-            FromBlob(vm, ToBlob(Edited()).Take(9).ToArray());
-            Assert.Equal(1234, vm.Device_id);
-            Assert.Equal(0, vm.Measure_range);
+            FromBlob(vm, ToBlob(Edited()).Take(30).ToArray());
+            Assert.Equal(47, vm.Device_id);
             Assert.Equal(12.0, vm.In1_threshold_value_on_range1);
             Assert.Equal(500u, vm.In1_counter_value_up);
         }
