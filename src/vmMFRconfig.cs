@@ -328,7 +328,7 @@ namespace MFRConfig
       void FromBlob(byte[] data)
         {
             try {
-                if (data.Length < 55)
+                if (data.Length < MFR_common.MFR_common.RecordLength)
                 {
                     return;
                 }

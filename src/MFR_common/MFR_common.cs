@@ -5,7 +5,7 @@ namespace MFR_common
     public static class MFR_common
     {
         // The length of the record that vmMFRconfig.ToBlob writes.
-        private const int RecordLength = 55;
+        public const int RecordLength = 55;
 
         public static byte[] normalize(byte[] data)
         {
