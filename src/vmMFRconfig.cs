@@ -332,51 +332,51 @@ namespace MFRConfig
                 {
                     return;
                 }
-                BinaryReader binWriter = new BinaryReader(new MemoryStream(data));
+                BinaryReader binReader = new BinaryReader(new MemoryStream(data));
     
-                Device_id = binWriter.ReadUInt16();
-                Connector = binWriter.ReadByte();
-                R_type = binWriter.ReadByte();
-                Z_type = binWriter.ReadByte();
-                I_type = binWriter.ReadByte();
-                In1_funktion = binWriter.ReadByte();
-                In2_funktion = binWriter.ReadByte();
-                Measure_range = binWriter.ReadByte();
+                Device_id = binReader.ReadUInt16();
+                Connector = binReader.ReadByte();
+                R_type = binReader.ReadByte();
+                Z_type = binReader.ReadByte();
+                I_type = binReader.ReadByte();
+                In1_funktion = binReader.ReadByte();
+                In2_funktion = binReader.ReadByte();
+                Measure_range = binReader.ReadByte();
                 // The thresholds are decoded with R_type, which was read a few bytes earlier from
                 // the same blob. R_type must therefore stay ahead of the thresholds in the layout.
-                In1_threshold_value_on_range1 = rev_calcV(binWriter.ReadUInt16(), 15, R_type);
-                In2_threshold_value_on_range1 = rev_calcV(binWriter.ReadUInt16(), 15, R_type);
-                In1_threshold_value_on_range2 = rev_calcV(binWriter.ReadUInt16(), 30, R_type);
-                In2_threshold_value_on_range2 = rev_calcV(binWriter.ReadUInt16(), 30, R_type);
-                In1_threshold_value_off_range1 = rev_calcV(binWriter.ReadUInt16(), 15, R_type);
-                In2_threshold_value_off_range1 = rev_calcV(binWriter.ReadUInt16(), 15, R_type);
-                In1_threshold_value_off_range2 = rev_calcV(binWriter.ReadUInt16(), 30, R_type);
-                In2_threshold_value_off_range2 = rev_calcV(binWriter.ReadUInt16(), 30, R_type);
+                In1_threshold_value_on_range1 = rev_calcV(binReader.ReadUInt16(), 15, R_type);
+                In2_threshold_value_on_range1 = rev_calcV(binReader.ReadUInt16(), 15, R_type);
+                In1_threshold_value_on_range2 = rev_calcV(binReader.ReadUInt16(), 30, R_type);
+                In2_threshold_value_on_range2 = rev_calcV(binReader.ReadUInt16(), 30, R_type);
+                In1_threshold_value_off_range1 = rev_calcV(binReader.ReadUInt16(), 15, R_type);
+                In2_threshold_value_off_range1 = rev_calcV(binReader.ReadUInt16(), 15, R_type);
+                In1_threshold_value_off_range2 = rev_calcV(binReader.ReadUInt16(), 30, R_type);
+                In2_threshold_value_off_range2 = rev_calcV(binReader.ReadUInt16(), 30, R_type);
 
                 // At this point the two counters hold raw blob values. They are turned back into
                 // user values below, once the prescaler has been read.
-                In1_counter_value_up = binWriter.ReadUInt16();
-                In1_counter_value_down = binWriter.ReadUInt16();
-                In1_pwm_value_up = binWriter.ReadByte();
-                In1_pwm_value_down = binWriter.ReadByte();
-                In1_pwm_clock_prescaler = binWriter.ReadByte();
-                Debounce1 = binWriter.ReadByte();
-                Debounce2 = binWriter.ReadByte();
-                Out1_funktion = binWriter.ReadByte();
-                Out1_output_funktion = binWriter.ReadByte();
+                In1_counter_value_up = binReader.ReadUInt16();
+                In1_counter_value_down = binReader.ReadUInt16();
+                In1_pwm_value_up = binReader.ReadByte();
+                In1_pwm_value_down = binReader.ReadByte();
+                In1_pwm_clock_prescaler = binReader.ReadByte();
+                Debounce1 = binReader.ReadByte();
+                Debounce2 = binReader.ReadByte();
+                Out1_funktion = binReader.ReadByte();
+                Out1_output_funktion = binReader.ReadByte();
                 // Times are stored as whole tenths, so a raw value of 15 becomes 1.5.
-                Out1_delay = ((double)binWriter.ReadUInt16()) * 0.1;
+                Out1_delay = binReader.ReadUInt16() * 0.1;
                 Trace.WriteLine(Out1_delay, "R");
-                Out1_falling_delay = ((double)binWriter.ReadUInt16()) * 0.1;
-                Out1_impulse_time_on_high = ((double)binWriter.ReadUInt16()) * 0.1;
-                Out1_impulse_time_on_low = ((double)binWriter.ReadUInt16()) * 0.1;
-                Out1_impulses_on = binWriter.ReadUInt16();
-                Out1_impulse_time_off_high = ((double)binWriter.ReadUInt16()) * 0.1;
-                Out1_impulse_time_off_low = ((double)binWriter.ReadUInt16()) * 0.1;
-                Out1_impulses_off = binWriter.ReadUInt16();
-                Out1_impuls_condition = binWriter.ReadByte();
-                Out1_retriggerable = binWriter.ReadByte();
-                Rw_protection = binWriter.ReadByte();
+                Out1_falling_delay = binReader.ReadUInt16() * 0.1;
+                Out1_impulse_time_on_high = binReader.ReadUInt16() * 0.1;
+                Out1_impulse_time_on_low = binReader.ReadUInt16() * 0.1;
+                Out1_impulses_on = binReader.ReadUInt16();
+                Out1_impulse_time_off_high = binReader.ReadUInt16() * 0.1;
+                Out1_impulse_time_off_low = binReader.ReadUInt16() * 0.1;
+                Out1_impulses_off = binReader.ReadUInt16();
+                Out1_impuls_condition = binReader.ReadByte();
+                Out1_retriggerable = binReader.ReadByte();
+                Rw_protection = binReader.ReadByte();
 
                 // This must run after the prescaler byte is read, because the prescaler comes
                 // later in the layout. It reverses the ToBlob formula: with prescaler index 0, a
