@@ -314,10 +314,9 @@ namespace MFRConfig
         /// </summary>
         static double rev_calcV(ushort adc, ushort fac, ushort r_type)
         {
-            double val = adc;
             double rq = (fac == 30) ? 6 : 15;
             double reff = (r_type == 1) ? 4.9 : 5.2;
-            return Math.Round((val / samples) * (reff / Math.Pow(2, bit) / (rq / (Rh + rq))), 1);
+            return Math.Round((adc / samples) * (reff / Math.Pow(2, bit) / (rq / (Rh + rq))), 1);
         }
 
       /// <summary>
@@ -457,7 +456,7 @@ namespace MFRConfig
             {
                 // The length matches the normal blob, so whatever consumes it still gets a
                 // full-sized record.
-                return new byte[55];
+                return new byte[MFR_common.MFR_common.RecordLength];
             }
         }
 
