@@ -73,8 +73,8 @@ namespace MFRConfig
             Rw_protection = 0;
         }
 
-        private        bool          _task;
-        public bool TaskDone { get { return _task; } set { Change(ref _task, value); } }
+        private        bool          _taskDone;
+        public bool TaskDone { get { return _taskDone; } set { Change(ref _taskDone, value); } }
 
         /// <summary>
         /// The temp files are created once per view model and reused across device transfers.
@@ -253,7 +253,7 @@ namespace MFRConfig
         private void cmdChangeLang(object newLang)
         {
             CultureInfo new_ci = new CultureInfo(newLang as string);
-            System.Threading.Thread.CurrentThread.CurrentUICulture = new_ci;
+            Thread.CurrentThread.CurrentUICulture = new_ci;
             Settings.Default.lang = new_ci;
             Settings.Default.Save();
             Program.Restart();
@@ -606,7 +606,6 @@ namespace MFRConfig
 
 
 
-        #pragma warning disable
         /// <summary>
         /// This reads the device info and the settings through the helper, in a single run. Nothing
         /// is changed when the run fails.
